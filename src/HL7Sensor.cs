@@ -65,7 +65,7 @@ namespace HL7Sensor
 
             // Blocks until the acknowledgement arrives or the client raises an error, which Main
             // turns into an error result.
-            var response = new SimpleMLLPClient(host, port, Encoding.Default).SendHL7Message(request);
+            var response = new SimpleMLLPClient(host, port, Encoding.Default, (int)_config["timeout"] * 1000).SendHL7Message(request);
 
             TimeSpan requestLatency = DateTime.Now.Subtract(DateTime.FromBinary(requestBinary));
             _logger.Debug($"Received respone within {(long)requestLatency.TotalMilliseconds} ms");
