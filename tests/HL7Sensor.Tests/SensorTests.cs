@@ -57,7 +57,7 @@ namespace HL7Sensor.Tests
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            var serve = Task.Run(() =>
+            Task.Run(() =>
             {
                 using var client = listener.AcceptTcpClient();
                 var stream = client.GetStream();
@@ -74,7 +74,6 @@ namespace HL7Sensor.Tests
             });
             string port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
             var result = Run(["-host=localhost", "-port=" + port, "-message=" + WriteMessage(Message), .. args]);
-            serve.Wait();
             listener.Stop();
             return result;
         }
