@@ -31,8 +31,9 @@ while (true)
         }
         else if (c == 0x1C)
         {
-            Console.WriteLine(message.ToString().Replace('\r', '\n'));
-            stream.Write(Encoding.UTF8.GetBytes("\x0B" + Acknowledge(message.ToString()) + "\x1C\r"));
+            string request = message.ToString();
+            Console.WriteLine(request.Replace('\r', '\n'));
+            stream.Write(Encoding.UTF8.GetBytes("\x0B" + Acknowledge(request) + "\x1C\r"));
         }
         else
         {
