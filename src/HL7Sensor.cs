@@ -211,7 +211,7 @@ namespace HL7Sensor
 
                         // int.Parse and the dictionary lookup throw when ERR-3 is empty or not a
                         // listed code, which ends in the outer catch.
-                        var hl7Msg = string.Format("{0}: \r HL7ErrorCode: {1} \r  {2} \r HL7ErrorMessage: {3} \r ErrorLocation: {4} \r Severity: {5} \r AppErrorCode: {6} \r AppErrorParam: {7}", acknowledgementTypeCode, errorCode, userMessage, Utils.ErrorCodeToMessage[int.Parse(errorCode)], errorLocation, errorSeverity, errorCodeApp, errorParamApp);
+                        var hl7Msg = string.Format("{0}: \r HL7ErrorCode: {1} \r  {2} \r HL7ErrorMessage: {3} \r ErrorLocation: {4} \r Severity: {5} \r AppErrorCode: {6} \r AppErrorParam: {7}", acknowledgementType, errorCode, userMessage, Utils.ErrorCodeToMessage[int.Parse(errorCode)], errorLocation, errorSeverity, errorCodeApp, errorParamApp);
                         var helpMessage = acknowledgementType + ":" + errorCode + " " + Utils.ErrorCodeToMessage[int.Parse(errorCode)];
                         _logger.Error(hl7Msg);
                         result.Text = helpMessage;
