@@ -100,7 +100,7 @@ namespace HL7Sensor
 
             // Segments are rejoined with CR LF in dictionary enumeration order, which follows
             // insertion order only while nothing is removed.
-            return string.Join("" + "\r" + "\n", output.ToArray());
+            return string.Join("\r\n", output.ToArray());
 
         }
 
