@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using NHapi.Base.Model;
-using Paessler;
 
 namespace HL7Sensor
 {
@@ -256,7 +255,7 @@ namespace HL7Sensor
                 // Any failure while reading the acknowledgement, including missing ERR fields, is
                 // logged and rethrown with the cause attached.
                 _logger.Error(e.ToString(), e.InnerException);
-                throw new Exception($"Failed parsing ACK Message", e);
+                throw new Exception("Failed parsing ACK Message", e);
             }
 
         }
@@ -296,7 +295,7 @@ namespace HL7Sensor
 
     public static class Utils
     {
-        public static Paessler.Logging.Logger CreateLogger(Paessler.Config.Config cfg)
+        public static Logger CreateLogger(Config cfg)
         {
             var logPath = cfg["debug"] as string;
             if (logPath == null)
