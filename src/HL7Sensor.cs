@@ -269,12 +269,12 @@ namespace HL7Sensor
             Prtg result;
             try
             {
-                var function = "";
+                var error = "";
                 _config = LoadConfig(args);
-                _config.parseArguments(args, out function);
-                // A non-empty function string from argument parsing is raised as an exception so
+                _config.parseArguments(args, out error);
+                // A non-empty error string from argument parsing is raised as an exception so
                 // it is reported as the sensor error.
-                if (function != string.Empty) throw new Exception(function);
+                if (error != string.Empty) throw new Exception(error);
                 // Errors before this line reach HandleException with a null logger, which is why
                 // it uses null-conditional calls.
                 _logger = Utils.CreateLogger(_config);

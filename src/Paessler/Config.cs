@@ -27,23 +27,23 @@ namespace Paessler.Config
         }
 
         /// <summary>
-        /// Fills the items from the arguments; function is empty when all is well and otherwise
+        /// Fills the items from the arguments; error is empty when all is well and otherwise
         /// names the problem.
         /// </summary>
-        public void parseArguments(string[] args, out string function)
+        public void parseArguments(string[] args, out string error)
         {
-            function = "";
+            error = "";
             foreach (string arg in args)
             {
                 string[] parts = arg.TrimStart('-').Split('=', 2);
                 var item = Items.FirstOrDefault(i => Matches(i.Argument, parts[0]));
                 if (item == null)
                 {
-                    function = "Unknown argument " + arg;
+                    error = "Unknown argument " + arg;
                     return;
                 }
-                function = item.Set(parts.Length > 1 ? parts[1] : null);
-                if (function != "")
+                error = item.Set(parts.Length > 1 ? parts[1] : null);
+                if (error != "")
                 {
                     return;
                 }
@@ -51,7 +51,7 @@ namespace Paessler.Config
             var missing = Items.FirstOrDefault(i => i.Required && i.Value == null);
             if (missing != null)
             {
-                function = "Missing required argument -" + missing.Argument + " (" + missing.Name + ")";
+                error = "Missing required argument -" + missing.Argument + " (" + missing.Name + ")";
             }
         }
 
